@@ -128,13 +128,13 @@ namespace ExchangeScript
                 if (path2013 != "")
                 {
                     MSPath = path2013;
-                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + filename;
+                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + filename + "\"";
                     log_and_console(String.Format("Found Exchange 2013 at {0}", MSPath));
                 }
                 else if (path2010 != "")
                 {
                     MSPath = path2010;
-                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + filename;
+                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + filename + "\"";
                     log_and_console(String.Format("Found Exchange 2010 at {0}", MSPath));
                 }
                 else if (path2007 != "")
