@@ -33,7 +33,7 @@ namespace ExchangeScript.Tests
             File.WriteAllText(Path.Combine(key, "values.xml"), String.Format("<values>\n<value name=\"MsiInstallPath\" type=\"string\">C:\\Ex{0}\\</value>\n</values>\n", Versions[version]));
         }
 
-        (int Code, string Output, string[] Log) Run(bool stubsOnPath, params string[] args)
+        (int Code, string Output) Run(bool stubsOnPath, params string[] args)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
             start.ArgumentList.Add(Exe);
@@ -53,8 +53,7 @@ namespace ExchangeScript.Tests
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                string[] log = File.ReadAllLines(LogFile);
-                return (p.ExitCode, output, log);
+                return (p.ExitCode, output);
             }
         }
 
@@ -110,10 +109,11 @@ namespace ExchangeScript.Tests
         {
             Directory.CreateDirectory(Path.Combine(folder, ".config"));
             File.WriteAllLines(LogFile, Enumerable.Range(0, 1200).Select(i => "line " + i));
-            var run = Run(true);
-            Assert.Equal(1000, run.Log.Length);
-            Assert.Equal("line 202", run.Log[0]);
-            Assert.Matches(@"^\d.*\d:ExchangeScript needs some arguments\.$", run.Log[999]);
+            Run(true);
+            string[] log = File.ReadAllLines(LogFile);
+            Assert.Equal(1000, log.Length);
+            Assert.Equal("line 202", log[0]);
+            Assert.Matches(@"^\d.*\d:ExchangeScript needs some arguments\.$", log[999]);
         }
     }
 }
