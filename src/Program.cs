@@ -153,31 +153,31 @@ namespace ExchangeScript
                 log_and_console(String.Format("Executing Powershell {0}", parms));
                 Process p = Process.Start("powershell.exe", parms);
                 p.WaitForExit(200000);
-                log_and_console(String.Format("Powershell returns {0}", p.ExitCode));
+                log_and_console(String.Format("Powershell returns {0}", p.HasExited ? p.ExitCode.ToString() : "nothing, it is still running"));
 
                 // service neu starten
                 Thread.Sleep(2000);
                 Process pomms = Process.Start("NET.EXE", "STOP MSExchangeTransport");
                 pomms.WaitForExit(180000); //3 minuten warten
-                log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", pomms.ExitCode));
-                if (pomms.ExitCode != 0)
+                log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", pomms.HasExited ? pomms.ExitCode.ToString() : "nothing, it is still running"));
+                if (!pomms.HasExited || pomms.ExitCode != 0)
                 {
                     Thread.Sleep(60000);
                     Process pomms2 = Process.Start("NET.EXE", "STOP MSExchangeTransport");
                     pomms2.WaitForExit(300000); //5 minuten warten
-                    log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", pomms2.ExitCode));
+                    log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", pomms2.HasExited ? pomms2.ExitCode.ToString() : "nothing, it is still running"));
                 }
 
                 Thread.Sleep(5000);
                 Process pomms3 = Process.Start("NET.EXE", "START MSExchangeTransport");
                 pomms3.WaitForExit(60000); //1 minuten warten
-                log_and_console(String.Format("NET START MSExchangeTransport returns {0}", pomms3.ExitCode));
-                if (pomms3.ExitCode != 0)
+                log_and_console(String.Format("NET START MSExchangeTransport returns {0}", pomms3.HasExited ? pomms3.ExitCode.ToString() : "nothing, it is still running"));
+                if (!pomms3.HasExited || pomms3.ExitCode != 0)
                 {
                     Thread.Sleep(5000);
                     Process pomms4 = Process.Start("NET.EXE", "START MSExchangeTransport");
                     pomms4.WaitForExit(180000);
-                    log_and_console(String.Format("NET START MSExchangeTransport returns {0}", pomms4.ExitCode));
+                    log_and_console(String.Format("NET START MSExchangeTransport returns {0}", pomms4.HasExited ? pomms4.ExitCode.ToString() : "nothing, it is still running"));
                 }
                 log_and_console("ok.");
             } 
@@ -186,6 +186,7 @@ namespace ExchangeScript
                 log_and_console("Exception occured:");
                 log_and_console(e.ToString());
                 Console.WriteLine("Please send ExchangeScript.log file to support@seldenix.com for support with this!");
+                return 1;
             }
             return 0;
 

@@ -33,6 +33,14 @@ namespace ExchangeScript.Tests
             File.WriteAllText(Path.Combine(key, "values.xml"), String.Format("<values>\n<value name=\"MsiInstallPath\" type=\"string\">C:\\Ex{0}\\</value>\n</values>\n", Versions[version]));
         }
 
+        // Puts before stubs/ a host whose first call outlasts the program's waits (200 s at most); later calls go to the stand-in.
+        void Slow(string host)
+        {
+            string file = Path.Combine(folder, host);
+            File.Copy(Path.Combine(Root, "stubs", host), file); // keeps the stand-in's execute bit
+            File.WriteAllText(file, String.Format("#!/bin/sh\nif [ ! -e \"$0.slept\" ]; then touch \"$0.slept\"; exec sleep 201 >/dev/null; fi\nexec \"{0}\" \"$@\"\n", Path.Combine(Root, "stubs", host)));
+        }
+
         (int Code, string Output) Run(bool stubsOnPath, params string[] args)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
@@ -47,7 +55,7 @@ namespace ExchangeScript.Tests
             start.Environment.Remove("XDG_CONFIG_HOME");
             if (stubsOnPath)
             {
-                start.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + start.Environment["PATH"];
+                start.Environment["PATH"] = folder + ":" + Path.Combine(Root, "stubs") + ":" + start.Environment["PATH"];
             }
             using (Process p = Process.Start(start))
             {
@@ -76,7 +84,7 @@ namespace ExchangeScript.Tests
         [Theory]
         [InlineData(false, true, true, 1, "ExchangeScript needs some arguments.")]
         [InlineData(true, false, true, 1, "Did not find any Exchange!")]
-        [InlineData(true, true, false, 0, "Exception occured:\nPlease send ExchangeScript.log file to support@seldenix.com for support with this!")]
+        [InlineData(true, true, false, 1, "Exception occured:\nPlease send ExchangeScript.log file to support@seldenix.com for support with this!")]
         public void StopsOnMistakes(bool withArguments, bool withExchange, bool stubsOnPath, int code, string said)
         {
             if (withExchange)
@@ -89,18 +97,24 @@ namespace ExchangeScript.Tests
         }
 
         [Theory]
-        [InlineData(false, "NET STOP MSExchangeTransport returns 0\nNET START MSExchangeTransport returns 0\nok.")]
-        [InlineData(true, "NET STOP MSExchangeTransport returns 2\nNET STOP MSExchangeTransport returns 2\nNET START MSExchangeTransport returns 0\nok.")]
-        public void RestartsTheTransportService(bool alreadyStopped, string said)
+        [InlineData(false, null, "Powershell returns 0\nNET STOP MSExchangeTransport returns 0\nNET START MSExchangeTransport returns 0\nok.")]
+        [InlineData(true, null, "Powershell returns 0\nNET STOP MSExchangeTransport returns 2\nNET STOP MSExchangeTransport returns 2\nNET START MSExchangeTransport returns 0\nok.")]
+        [InlineData(false, "powershell.exe", "Powershell returns nothing, it is still running\nNET STOP MSExchangeTransport returns 0\nNET START MSExchangeTransport returns 0\nok.")]
+        [InlineData(false, "NET.EXE", "Powershell returns 0\nNET STOP MSExchangeTransport returns nothing, it is still running\nNET STOP MSExchangeTransport returns 0\nNET START MSExchangeTransport returns 0\nok.")]
+        public void RestartsTheTransportService(bool alreadyStopped, string slowHost, string said)
         {
             Install(0);
+            if (slowHost != null)
+            {
+                Slow(slowHost);
+            }
             string state = Path.Combine(folder, "MSExchangeTransport.stopped");
             if (alreadyStopped)
             {
                 File.WriteAllText(state, "");
             }
             var run = Run(true, "Get-Mailbox");
-            Assert.Equal(said, String.Join("\n", run.Output.Split('\n').Where(line => line.StartsWith("NET ") || line == "ok.")));
+            Assert.Equal(said, String.Join("\n", run.Output.Split('\n').Where(line => line.StartsWith("Powershell returns ") || line.StartsWith("NET ") || line == "ok.")));
             Assert.False(File.Exists(state));
         }
 
