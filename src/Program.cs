@@ -157,27 +157,27 @@ namespace ExchangeScript
 
                 // service neu starten
                 Thread.Sleep(2000);
-                Process pomms = Process.Start("NET.EXE", "STOP MSExchangeTransport");
-                pomms.WaitForExit(180000); //3 minuten warten
-                log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", pomms.HasExited ? pomms.ExitCode.ToString() : "nothing, it is still running"));
-                if (!pomms.HasExited || pomms.ExitCode != 0)
+                Process stop = Process.Start("NET.EXE", "STOP MSExchangeTransport");
+                stop.WaitForExit(180000); //3 minuten warten
+                log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", stop.HasExited ? stop.ExitCode.ToString() : "nothing, it is still running"));
+                if (!stop.HasExited || stop.ExitCode != 0)
                 {
                     Thread.Sleep(60000);
-                    Process pomms2 = Process.Start("NET.EXE", "STOP MSExchangeTransport");
-                    pomms2.WaitForExit(300000); //5 minuten warten
-                    log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", pomms2.HasExited ? pomms2.ExitCode.ToString() : "nothing, it is still running"));
+                    Process stop2 = Process.Start("NET.EXE", "STOP MSExchangeTransport");
+                    stop2.WaitForExit(300000); //5 minuten warten
+                    log_and_console(String.Format("NET STOP MSExchangeTransport returns {0}", stop2.HasExited ? stop2.ExitCode.ToString() : "nothing, it is still running"));
                 }
 
                 Thread.Sleep(5000);
-                Process pomms3 = Process.Start("NET.EXE", "START MSExchangeTransport");
-                pomms3.WaitForExit(60000); //1 minuten warten
-                log_and_console(String.Format("NET START MSExchangeTransport returns {0}", pomms3.HasExited ? pomms3.ExitCode.ToString() : "nothing, it is still running"));
-                if (!pomms3.HasExited || pomms3.ExitCode != 0)
+                Process start = Process.Start("NET.EXE", "START MSExchangeTransport");
+                start.WaitForExit(60000); //1 minuten warten
+                log_and_console(String.Format("NET START MSExchangeTransport returns {0}", start.HasExited ? start.ExitCode.ToString() : "nothing, it is still running"));
+                if (!start.HasExited || start.ExitCode != 0)
                 {
                     Thread.Sleep(5000);
-                    Process pomms4 = Process.Start("NET.EXE", "START MSExchangeTransport");
-                    pomms4.WaitForExit(180000);
-                    log_and_console(String.Format("NET START MSExchangeTransport returns {0}", pomms4.HasExited ? pomms4.ExitCode.ToString() : "nothing, it is still running"));
+                    Process start2 = Process.Start("NET.EXE", "START MSExchangeTransport");
+                    start2.WaitForExit(180000);
+                    log_and_console(String.Format("NET START MSExchangeTransport returns {0}", start2.HasExited ? start2.ExitCode.ToString() : "nothing, it is still running"));
                 }
                 log_and_console("ok.");
             } 
