@@ -94,12 +94,12 @@ namespace ExchangeScript
                 // args ist ein string array mit den argumenten beginnend bei 0, also 
                 // params[0] ist das erste argument nach "exchange.exe" und nicht "exchange.exe" selbst.
 
-                string filename = "";
+                string command = "";
                 for (int i = 0; i < args.Length; i++)
                 {
-                    filename = filename + " " + args[i];
+                    command = command + " " + args[i];
                 }
-                filename = filename.Trim();
+                command = command.Trim();
 
                 string MSPath = @"c:\program files\microsoft\exchange server\v14\";
                 string parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; ";
@@ -128,19 +128,19 @@ namespace ExchangeScript
                 if (path2013 != "")
                 {
                     MSPath = path2013;
-                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + filename + "\"";
+                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + command + "\"";
                     log_and_console(String.Format("Found Exchange 2013 at {0}", MSPath));
                 }
                 else if (path2010 != "")
                 {
                     MSPath = path2010;
-                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + filename + "\"";
+                    parms = "-command \". '" + MSPath + "bin\\RemoteExchange.ps1'; Connect-ExchangeServer -auto; " + command + "\"";
                     log_and_console(String.Format("Found Exchange 2010 at {0}", MSPath));
                 }
                 else if (path2007 != "")
                 {
                     MSPath = path2007;
-                    parms = "-PSConsoleFile \"" + MSPath + "bin\\exshell.psc1\" -command \"" + filename + "\"";
+                    parms = "-PSConsoleFile \"" + MSPath + "bin\\exshell.psc1\" -command \"" + command + "\"";
                     log_and_console(String.Format("Found Exchange 2007 at {0}", MSPath));
                 }
                 else
